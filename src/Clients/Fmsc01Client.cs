@@ -532,7 +532,7 @@ public class Fmsc01Client : ISensorClient
     /// with case. A missing field or unparsable text gives NaN, and the invariant culture makes '.'
     /// the decimal separator.
     /// </summary>
-    private static double ExtractDouble(string[] parts, string key, string suffix)
+    internal static double ExtractDouble(string[] parts, string key, string suffix)
     {
         var item = parts.FirstOrDefault(p => p.StartsWith(key));
         if (item == null) return double.NaN;
@@ -549,7 +549,7 @@ public class Fmsc01Client : ISensorClient
     /// Returns everything after the key in the first part that starts with it, ignoring case, or an
     /// empty string when no part matches; nothing is trimmed or parsed.
     /// </summary>
-    static string ExtractRaw(string[] parts, string key)
+    internal static string ExtractRaw(string[] parts, string key)
     {
         var item = parts.FirstOrDefault(p => p.StartsWith(key, StringComparison.OrdinalIgnoreCase));
         return item?[key.Length..] ?? string.Empty;
@@ -609,7 +609,7 @@ public class Fmsc01Client : ISensorClient
     /// and also removes any "[°C]" or "[s]" left in the text. For example "Htime:30[s]" with key
     /// "Htime:" leaves "30[s]", the suffix is stripped to "30", and the result is 30.
     /// </summary>
-    static int ExtractInt(string[] parts, string key, string suffix = "")
+    internal static int ExtractInt(string[] parts, string key, string suffix = "")
     {
         var item = parts.FirstOrDefault(p => p.StartsWith(key, StringComparison.OrdinalIgnoreCase));
         if (item == null) return 0;

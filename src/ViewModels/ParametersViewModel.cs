@@ -19,7 +19,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows;
-using static dradavio.Protocol.ProtocolUtils;
 
 namespace dradavio.ViewModels {
     public partial class ParametersViewModel : SafeViewModelBase {
@@ -280,7 +279,7 @@ namespace dradavio.ViewModels {
                 // passes through finally, which resets the download state.
                 int total = await _fmsc01client.ReadUsedMemoryAsync(_ctsDownload.Token);
                 if (total <= 0) {
-                    WeakReferenceMessenger.Default.Send(new ShowDialogMessage("No record found in memory.", "Memory Records", uiMessageBoxImage: MessageBoxImage.Information));
+                    WeakReferenceMessenger.Default.Send(new ShowDialogMessage("No record found in memory.", "Memory Records", Icon: MessageBoxImage.Information));
                     return;
                 }
 
@@ -310,19 +309,19 @@ namespace dradavio.ViewModels {
                 var result = await _fmsc01client.DownloadMemoryLogAsync(sfd.FileName, progress, _ctsDownload.Token);
                 switch (result) {
                     case DownloadResult.Completed:
-                        WeakReferenceMessenger.Default.Send(new ShowDialogMessage("Download complete!", "Memory Records", uiMessageBoxImage: MessageBoxImage.Information));
+                        WeakReferenceMessenger.Default.Send(new ShowDialogMessage("Download complete!", "Memory Records", Icon: MessageBoxImage.Information));
                         break;
                     case DownloadResult.Canceled:
-                        WeakReferenceMessenger.Default.Send(new ShowDialogMessage("Download stopped by user.", "Memory Records", uiMessageBoxImage: MessageBoxImage.Warning));
+                        WeakReferenceMessenger.Default.Send(new ShowDialogMessage("Download stopped by user.", "Memory Records", Icon: MessageBoxImage.Warning));
                         break;
                     case DownloadResult.Error:
-                        WeakReferenceMessenger.Default.Send(new ShowDialogMessage("Download interrupted due to communication error.", "Memory Records", uiMessageBoxImage: MessageBoxImage.Error));
+                        WeakReferenceMessenger.Default.Send(new ShowDialogMessage("Download interrupted due to communication error.", "Memory Records", Icon: MessageBoxImage.Error));
                         break;
                 }
             }
             catch (Exception ex) {
                 // Also catches failures from ReadUsedMemoryAsync, which sits inside the same try.
-                WeakReferenceMessenger.Default.Send(new ShowDialogMessage("Error downloading:\n" + ex.Message, "Memory Records", uiMessageBoxImage: MessageBoxImage.Error));
+                WeakReferenceMessenger.Default.Send(new ShowDialogMessage("Error downloading:\n" + ex.Message, "Memory Records", Icon: MessageBoxImage.Error));
             }
             finally {
                 // Runs on every path, including the early return for empty memory.

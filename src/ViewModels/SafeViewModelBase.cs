@@ -6,7 +6,7 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
-using dradavio.Services.SensorParser;
+using static dradavio.Services.SensorParser;
 
 namespace dradavio.ViewModels;
 

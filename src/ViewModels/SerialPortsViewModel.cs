@@ -259,7 +259,7 @@ namespace dradavio.ViewModels
             // to the same value.
             SerialNumber = Sensor1.Serial = serial;
             Firmware = Sensor1.Firmware = fw;
-        }, onFail: () =>
+        }, onIoError: () =>
         {
             // Failure handler that marks Sensor1 closed and blanks its identification.
             Sensor1.IsOpen = false;
@@ -307,7 +307,7 @@ namespace dradavio.ViewModels
             Model2 = Sensor2.Model = model;
             SerialNumber2 = Sensor2.Serial = serial;
             Firmware2 = Sensor2.Firmware = fw;
-        }, onFail: () =>
+        }, onIoError: () =>
         {
             Sensor2.IsOpen = false;
             Sensor2.Model = Sensor2.Serial = Sensor2.Firmware = "";
