@@ -280,7 +280,7 @@ namespace dradavio.ViewModels
         {
             // Neither Sensor1.IsOpen nor CurrentPort1 changes here; they reset when the service
             // reports this port closed through StatusChanged.
-            _serialService.Close(Sensor1.SelectedPort!);
+            _serialService.Close(CurrentPort1);
 
             ClearInformationModel();
         }
@@ -328,7 +328,7 @@ namespace dradavio.ViewModels
         {
             // As in CloseSensor1, the open flag and CurrentPort2 wait for the service's close
             // event.
-            _serialService.Close(Sensor2.SelectedPort!);
+            _serialService.Close(CurrentPort2);
 
             ClearInformationModel2();
         }
