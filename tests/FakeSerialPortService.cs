@@ -1,7 +1,8 @@
 /*
  * Test double of the serial line: records every text sent or written, answers each command with
  * the reply a test gave for its text (or "OK"), adding a valid CRC field made by CrcHelper where
- * the command expects one, and lets a test push frames through MessageReceived.
+ * the command expects one, lets a test push frames through MessageReceived, keeps the line settings
+ * of the last open and fails an open with the error a test gave.
  */
 using System.IO.Ports;
 using dradavio.Protocol;
@@ -18,6 +19,8 @@ internal sealed class FakeSerialPortService : ISerialPortService
     public Dictionary<string, string> Replies { get; } = new();
     public List<string> Sent { get; } = new();
     public List<string> Written { get; } = new();
+    public (int Baud, Parity Parity, int DataBits, StopBits StopBits) LineSettings { get; private set; }
+    public Exception? OpenError { get; set; }
 
     /// <summary>Completes once someone listens to MessageReceived.</summary>
     public Task Listening => _listening.Task;
@@ -37,6 +40,9 @@ internal sealed class FakeSerialPortService : ISerialPortService
 
     public Task OpenAsync(string portName, int baudRate, Parity parity = Parity.None, int dataBits = 8, StopBits stopBits = StopBits.One)
     {
+        if (OpenError != null)
+            return Task.FromException(OpenError);
+        LineSettings = (baudRate, parity, dataBits, stopBits);
         _open.Add(portName);
         return Task.CompletedTask;
     }

@@ -2,6 +2,7 @@
  * The particle counter client as the connection panel, the parameters screen and the dashboard
  * call it: open and identify, read every parameter, write them, and download the memory log.
  */
+using System.IO.Ports;
 using dradavio.Clients;
 using dradavio.Models;
 using dradavio.Protocol;
@@ -18,7 +19,7 @@ public class Fmsc01ClientTests : IDisposable
     {
         _client = new Fmsc01Client(_port);
         _port.Replies["RID\r"] = "$ID;FMSC01S0;SN:77;SW:2.1";
-        _client.OpenAndReadIdentificationAsync("COM4", 9600).GetAwaiter().GetResult();
+        _client.OpenAndReadIdentificationAsync("COM4", 9600, Parity.Odd, 8, StopBits.Two).GetAwaiter().GetResult();
     }
 
     public void Dispose() => File.Delete(_logPath);
@@ -26,9 +27,18 @@ public class Fmsc01ClientTests : IDisposable
     [Fact]
     public void OpenAndReadIdentification_FillsTheIdentificationAndOpens()
     {
+        Assert.Equal((9600, Parity.Odd, 8, StopBits.Two), _port.LineSettings);
         Assert.Equal(("FMSC01S0", "77", "2.1"), (_client.Model, _client.Serial, _client.Firmware));
         Assert.True(_client.IsOpen);
         Assert.True(_client.IsConnected);
+    }
+
+    [Fact]
+    public async Task Open_AFailedOpenReachesTheCaller()
+    {
+        _port.OpenError = new IOException("Access denied");
+
+        await Assert.ThrowsAsync<IOException>(() => _client.Open("COM5"));
     }
 
     [Fact]

@@ -2,6 +2,7 @@
  * The moisture sensor client as the connection panel and the parameters screen call it: open and
  * identify, read values and analog configuration, write the outputs and reset the operating time.
  */
+using System.IO.Ports;
 using dradavio.Clients;
 using dradavio.Models;
 using dradavio.Services;
@@ -22,8 +23,9 @@ public class Fmss01ClientTests
     [Fact]
     public async Task OpenAndReadIdentification_FillsTheIdentificationAndOpens()
     {
-        var id = await _client.OpenAndReadIdentificationAsync("COM3", 9600);
+        var id = await _client.OpenAndReadIdentificationAsync("COM3", 19200, Parity.Even, 7, StopBits.Two);
 
+        Assert.Equal((19200, Parity.Even, 7, StopBits.Two), _port.LineSettings);
         Assert.Equal(("FMSS01S0", "1234", "1.02"), id);
         Assert.Equal(("FMSS01S0", "1234", "1.02"), (_client.Model, _client.Serial, _client.Firmware));
         Assert.True(_client.IsOpen);

@@ -61,12 +61,13 @@ public class Fmsc01Client : ISensorClient
     public bool IsOpen { get; private set; }
 
     /// <summary>
-    /// Opens the port with 8 data bits, no parity and one stop bit and records its name; it neither
-    /// checks the model nor sets IsOpen, which only OpenAndReadIdentificationAsync does.
+    /// Opens the port with 8 data bits, no parity and one stop bit and, once it is open, records
+    /// its name; a failed open reaches the caller. It neither checks the model nor sets IsOpen,
+    /// which only OpenAndReadIdentificationAsync does.
     /// </summary>
-    public void Open(string port, int baud = 9600, CancellationToken ct = default)
+    public async Task Open(string port, int baud = 9600, CancellationToken ct = default)
     {
-        _sp.OpenAsync(port, baud, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);
+        await _sp.OpenAsync(port, baud, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);
         _port = port;
     }
 
@@ -560,11 +561,12 @@ public class Fmsc01Client : ISensorClient
     /// clears _port and IsOpen, and rethrows.
     /// </summary>
     public async Task<(string Model, string Serial, string Firmware)> OpenAndReadIdentificationAsync(
-     string port, int baud, CancellationToken ct = default)
+     string port, int baud, System.IO.Ports.Parity parity = System.IO.Ports.Parity.None, int dataBits = 8,
+     System.IO.Ports.StopBits stopBits = System.IO.Ports.StopBits.One, CancellationToken ct = default)
     {
         // 1) Abre a porta e guarda
         _port = port;
-        await _sp.OpenAsync(port, baud, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);
+        await _sp.OpenAsync(port, baud, parity, dataBits, stopBits);
 
         try
         {

@@ -60,10 +60,11 @@ public class Fmss01Client : ISensorClient
     /// clears _port and IsOpen, and rethrows.
     /// </summary>
     public async Task<(string Model, string Serial, string Firmware)> OpenAndReadIdentificationAsync(
-     string port, int baud, CancellationToken ct = default)
+     string port, int baud, System.IO.Ports.Parity parity = System.IO.Ports.Parity.None, int dataBits = 8,
+     System.IO.Ports.StopBits stopBits = System.IO.Ports.StopBits.One, CancellationToken ct = default)
     {
         _port = port;
-        await _sp.OpenAsync(port, baud, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);
+        await _sp.OpenAsync(port, baud, parity, dataBits, stopBits);
 
         try
         {

@@ -103,6 +103,12 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
             await OnStatusChangedAsync(portName, true);
             return;
         }
+        // A registered port that is no longer open, for example after the device was removed, is
+        // released before its entry is replaced below.
+        if (_ports.TryRemove(portName, out var stale))
+        {
+            try { stale.Port.Dispose(); } catch { }
+        }
         // Latin1 maps each byte 0–255 to the same character, so frames and CRC fields pass through
         // unchanged. The 500 ms timeouts bound single blocking reads and writes.
         var port = new SerialPort(portName, baudRate, parity, dataBits, stopBits)
@@ -169,6 +175,9 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
                 await OnStatusChangedAsync(portName, false);
             }
 
+            // The port is released also when the failure came before the entry was stored; a second
+            // Dispose does nothing.
+            port.Dispose();
             // Closed is always reported before rethrowing, so listeners see the failed open even
             // when no entry was stored.
             await OnStatusChangedAsync(portName, false);
@@ -348,30 +357,40 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
         var sb = new StringBuilder();
         var port = state.Port;
 
-        while (true)
+        // The frame handler is detached while the line is read, so it cannot drain the bytes this
+        // loop waits for; it is attached again when the line ends or the read fails.
+        port.DataReceived -= DataReceivedHandler;
+        try
         {
-            ct.ThrowIfCancellationRequested();
+            while (true)
+            {
+                ct.ThrowIfCancellationRequested();
 
-            // 1. aspetta almeno un byte
-            while (port.BytesToRead == 0)
-                await Task.Delay(5, ct);
+                // 1. aspetta almeno un byte
+                while (port.BytesToRead == 0)
+                    await Task.Delay(5, ct);
 
-            // 2. leggi un byte alla volta: zero buffer grossi, zero concatenazioni
-            int b = port.ReadByte();
-            if (b == -1)
-                continue;                  // fine dello stream; riprova
+                // 2. leggi un byte alla volta: zero buffer grossi, zero concatenazioni
+                int b = port.ReadByte();
+                if (b == -1)
+                    continue;                  // fine dello stream; riprova
 
-            // The cast keeps the byte value as the character, the same mapping as the port's
-            // Latin1 encoding.
-            char c = (char)b;
+                // The cast keeps the byte value as the character, the same mapping as the port's
+                // Latin1 encoding.
+                char c = (char)b;
 
-            // 3. se è CR o LF chiudi la riga
-            if (c == '\r') continue;      // ignora CR solitario
-            // CR bytes are skipped and LF ends the line, so "OK\r\n" yields "OK", returned with no
-            // terminator.
-            if (c == '\n') break;       // fine riga trovata
+                // 3. se è CR o LF chiudi la riga
+                if (c == '\r') continue;      // ignora CR solitario
+                // CR bytes are skipped and LF ends the line, so "OK\r\n" yields "OK", returned with no
+                // terminator.
+                if (c == '\n') break;       // fine riga trovata
 
-            sb.Append(c);
+                sb.Append(c);
+            }
+        }
+        finally
+        {
+            port.DataReceived += DataReceivedHandler;
         }
 
         return sb.ToString();           // niente "Trim" per non alterare CRC
@@ -472,8 +491,9 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
                 MessageReceived?.Invoke(this, new MessageReceivedEventArgs(portName, frame, crcOk));
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Error(ex, "Error while reading frames on {Port}", portName);
         }
     }
 
@@ -509,12 +529,6 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
         // one port never overlap.
         try
         {
-            // pulisce buffer lato PC
-            state.Port.DiscardInBuffer();
-            // Bytes still in the driver are discarded before writing. The command is written as
-            // given, with its terminator coming from the catalog or the caller.
-            state.Port.Write(command);                        // invio
-
             /* ---------- attesa risposta ---------- */
             var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -528,6 +542,8 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
                 tcs.TrySetResult(e.Message);
             }
 
+            // Subscribed before the command is written, so a reply that comes back at once is not
+            // raised with no listener.
             MessageReceived += OnMessage;
 
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -537,6 +553,14 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
 
             try
             {
+                // pulisce buffer lato PC
+                state.Port.DiscardInBuffer();
+                // Bytes still in the driver and any unended text in the frame buffer are discarded
+                // before writing. The command is written as given, with its terminator coming from
+                // the catalog or the caller.
+                state.Buffer.Clear();
+                state.Port.Write(command);                        // invio
+
                 return await tcs.Task.WaitAsync(cts.Token);
             }
             catch (TaskCanceledException) when (!ct.IsCancellationRequested)

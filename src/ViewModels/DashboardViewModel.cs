@@ -253,8 +253,8 @@ namespace dradavio.ViewModels
 
         /// <summary>
         /// Runs for any property change of either sensor, not only IsOpen. It refreshes the
-        /// open-state copies and command states. While monitoring, a closed port stops the run even
-        /// if that sensor was not being read, and the stop always asks to close both ports.
+        /// open-state copies and command states. While monitoring, a closed port stops the run only
+        /// if that sensor is being read, and the stop always asks to close both ports.
         /// </summary>
         private void OnSensorStatusChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
@@ -272,12 +272,12 @@ namespace dradavio.ViewModels
                     _ = StopDueToFaultAsync("Lost connection on serial ports", true, true);
                     return;
                 }
-                if (!IsFmss01Open)
+                if (_monitorMoisture && !IsFmss01Open)
                 {
                     _ = StopDueToFaultAsync("Lost connection on FMSS01S0.", true, true);
                     return;
                 }
-                if (!IsFmsc01Open)
+                if (_monitorParticle && !IsFmsc01Open)
                 {
                     _ = StopDueToFaultAsync("Lost connection on FMSC01S0.", true, true);
                 }
@@ -429,7 +429,7 @@ namespace dradavio.ViewModels
             sb.AppendLine("[WARNINGS]");
             // The temperature and humidity warnings test only the latest reading; the
             // contamination warnings below scan every plotted point.
-            sb.AppendLine(($"Warning Humidity: {((HumHigh != 0 && Humidity > HumHigh) ? $"YES, the RH has exceeded {HumHigh} %" : "NO")}"));
+            sb.AppendLine(($"Warning Humidity: {((HumHigh != 0 && Humidity > HumHigh) || (HumLow != 0 && Humidity < HumLow) ? $"YES, limits exceeded [{HumLow}, {HumHigh}] %" : "NO")}"));
             sb.AppendLine(($"Warning Temperature: {((TempHigh != 0 && Temperature > TempHigh) || (TempLow != 0 && Temperature < TempLow) ? $"YES, limits exceeded [{TempLow}, {TempHigh}]" : "NO")}"));
             // A point exceeds the limit only when it is strictly greater; a limit of 0 turns the
             // check off.
@@ -1822,6 +1822,7 @@ namespace dradavio.ViewModels
             {
                 await _particleLock.WaitAsync();
                 try { await _particleClient.StopMeasurementAsync(); }
+                catch {; }
                 finally { _particleLock.Release(); }
             }
 

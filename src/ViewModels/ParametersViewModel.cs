@@ -64,19 +64,23 @@ namespace dradavio.ViewModels {
         public bool IsInteractionEnabled => IsFmss01Open && !IsMonitoring;
 
         /// <summary>
-        /// The toolkit raises a change only for IsFmss01Open itself, so the dependent enabled flag
+        /// The toolkit raises a change only for IsFmss01Open itself, so the dependent enabled flags
         /// must be announced here or bound controls would stay stale.
         /// </summary>
-        partial void OnIsFmss01OpenChanged(bool value) => OnPropertyChanged(nameof(IsFmss01Enabled));
+        partial void OnIsFmss01OpenChanged(bool value) {
+            OnPropertyChanged(nameof(IsFmss01Enabled));
+            OnPropertyChanged(nameof(IsInteractionEnabled));
+        }
 
         partial void OnIsFmsc01OpenChanged(bool value) => OnPropertyChanged(nameof(IsFmsc01Enabled));
 
         /// <summary>
-        /// Monitoring blocks both sensors, so both enabled flags are re-announced.
+        /// Monitoring blocks both sensors, so every enabled flag is re-announced.
         /// </summary>
         partial void OnIsMonitoringChanged(bool value) {
             OnPropertyChanged(nameof(IsFmss01Enabled));
             OnPropertyChanged(nameof(IsFmsc01Enabled));
+            OnPropertyChanged(nameof(IsInteractionEnabled));
         }
 
 
@@ -207,13 +211,14 @@ namespace dradavio.ViewModels {
             });
             WeakReferenceMessenger.Default.Register<SerialPortStatusChangedMessage>(this, (r, m) => {
                 // Only openings are handled; comparing the port with each sensor's selected port
-                // routes the read to the matching client. The read starts without being awaited
-                // and outside the ExecuteSafeAsync wrapper the commands use.
+                // routes the read to the matching client. The read starts without being awaited,
+                // inside ExecuteSafeAsync so a failure is shown; it runs before the open's own
+                // identification, which closes the port if the device fails it.
                 if (m.Value is var (port, isOpen) && isOpen) {
                     if (port == _serialPortsViewModel.Sensor1.SelectedPort)
-                        _= ReadFmss01Async();
+                        _= ExecuteSafeAsync(() => ReadFmss01Async());
                     else if (port == _serialPortsViewModel.Sensor2.SelectedPort)
-                        _= ReadFmsc01Async();
+                        _= ExecuteSafeAsync(() => ReadFmsc01Async());
                 }
             });
 

@@ -1,7 +1,7 @@
 /*
  * Backs a two-sensor connection panel with a port choice, line settings, open and close commands
  * and identification fields per sensor. Opening awaits the sensor's client with the selected port
- * and baud rate, then records the port, marks the sensor open and copies model, serial number and
+ * and line settings, then records the port, marks the sensor open and copies model, serial number and
  * firmware into both the sensor view model and this class. The serial service's StatusChanged
  * event drives the way back: when a recorded port reports closed, that sensor's flag, fields and
  * recorded port are reset. Port list changes and sensor property changes refresh AvailablePorts
@@ -245,7 +245,7 @@ namespace dradavio.ViewModels
         {
             // Statements after the await run only when the open and identification read complete
             // without throwing.
-            var (model, serial, fw) = await _fmss.OpenAndReadIdentificationAsync(Sensor1.SelectedPort!, Sensor1BaudRate);
+            var (model, serial, fw) = await _fmss.OpenAndReadIdentificationAsync(Sensor1.SelectedPort!, Sensor1BaudRate, Sensor1Parity, Sensor1DataBits, Sensor1StopBits);
 
             // CurrentPort1 is updated only after success, so a failed open leaves it as it was.
             CurrentPort1 = Sensor1.SelectedPort!;
@@ -273,7 +273,7 @@ namespace dradavio.ViewModels
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Major Code Smell", "S2325:Methods and properties that don't access instance data should be static", Justification = "~")]
         private bool CanOpenSensor1() =>
             !String.IsNullOrEmpty(Sensor1.SelectedPort) && !Sensor1.IsOpen &&
-            (!Sensor2.IsOpen || Sensor1.SelectedPort != Sensor2.SelectedPort);
+            (!Sensor2.IsOpen || Sensor1.SelectedPort != CurrentPort2);
 
         [RelayCommand(CanExecute = nameof(CanCloseSensor1))]
         private void CloseSensor1()
@@ -294,9 +294,9 @@ namespace dradavio.ViewModels
         [RelayCommand(CanExecute = nameof(CanOpenSensor2))]
         private Task OpenSensor2Async() => ExecuteSafeAsync(async () =>
         {
-            // Same sequence as OpenSensor1Async, using the Fmsc01Client, Sensor2's port and baud
-            // rate, and the Model2, SerialNumber2 and Firmware2 properties.
-            var (model, serial, fw) = await _fmsc.OpenAndReadIdentificationAsync(Sensor2.SelectedPort!, Sensor2BaudRate);
+            // Same sequence as OpenSensor1Async, using the Fmsc01Client, Sensor2's port and line
+            // settings, and the Model2, SerialNumber2 and Firmware2 properties.
+            var (model, serial, fw) = await _fmsc.OpenAndReadIdentificationAsync(Sensor2.SelectedPort!, Sensor2BaudRate, Sensor2Parity, Sensor2DataBits, Sensor2StopBits);
 
             CurrentPort2 = Sensor2.SelectedPort!;
 
@@ -315,13 +315,12 @@ namespace dradavio.ViewModels
 
 
         /// <summary>
-        /// Mirror of CanOpenSensor1: sensor 2 may not open on the port an open sensor 1 has
-        /// selected.
+        /// Mirror of CanOpenSensor1: sensor 2 may not open on the port sensor 1 has opened.
         /// </summary>
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Major Code Smell", "S2325:Methods and properties that don't access instance data should be static", Justification = "~")]
         private bool CanOpenSensor2() =>
             !String.IsNullOrEmpty(Sensor2.SelectedPort) && !Sensor2.IsOpen &&
-            (!Sensor1.IsOpen || Sensor2.SelectedPort != Sensor1.SelectedPort);
+            (!Sensor1.IsOpen || Sensor2.SelectedPort != CurrentPort1);
 
         [RelayCommand(CanExecute = nameof(CanCloseSensor2))]
         private void CloseSensor2()
