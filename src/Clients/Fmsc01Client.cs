@@ -169,7 +169,7 @@ public class Fmsc01Client : ISensorClient
     public async Task SetStartModeAsync(StartMonitorMode mode, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetStartMode, (int)mode);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     /// <summary>
@@ -213,25 +213,25 @@ public class Fmsc01Client : ISensorClient
     public async Task SetStandardAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetStandard, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task SetStartModeAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetStartMode, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task SetFlowAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetFlow, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task SetAnalogOutputAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetAnalogOutput, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     /// <summary>
@@ -241,7 +241,7 @@ public class Fmsc01Client : ISensorClient
     public async Task SetAlarmAsync(SensorCommand cmd, int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(cmd, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     // Tempo de operação
@@ -249,7 +249,7 @@ public class Fmsc01Client : ISensorClient
     {
         // Catalog entry built without a value, for a command that takes no argument.
         var request = CommandCatalog.Get(SensorCommand.ResetTime);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     // AutoParts
@@ -264,21 +264,21 @@ public class Fmsc01Client : ISensorClient
     public async Task SetAutoPartsAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetAutoParts, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     // RS232 AWAOn/Off
     public async Task SetRS232AutoOutputAsync(int enable, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetRS232AutoOutput, enable);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     // Comunicação
     public async Task SetCommunicationTypeAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetCommunicationType, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task SetRS232BaudrateAsync(int value, CancellationToken ct = default)
@@ -286,20 +286,20 @@ public class Fmsc01Client : ISensorClient
         // This changes the sensor's RS232 rate only; the local port stays at the baud rate it was
         // opened with.
         var request = CommandCatalog.Get(SensorCommand.SetRS232Baudrate, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     // CANopen
     public async Task SetCANSchedulingAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetCANScheduling, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task SetCANTransmissionBaudrateAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetCANTransmissionBaudrate, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task<int> ReadCANNodeIdAsync(CancellationToken ct = default)
@@ -313,7 +313,7 @@ public class Fmsc01Client : ISensorClient
     public async Task SetCANNodeIdAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetCANNodeID, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task<int> ReadCANAutoDefaultAsync(CancellationToken ct = default)
@@ -325,7 +325,7 @@ public class Fmsc01Client : ISensorClient
     public async Task SetCANAutoDefaultAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetCANAutoDefault, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task<int> ReadCANJ1939IntervalAsync(CancellationToken ct = default)
@@ -338,14 +338,14 @@ public class Fmsc01Client : ISensorClient
     public async Task SetCANJ1939IntervalAsync(int value, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetCANJ1939Interval, value);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     // Memória
     public async Task ResetMemoryAsync(CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.ResetMemory);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task<int> ReadMemorySizeAsync(CancellationToken ct = default)

@@ -154,19 +154,19 @@ public class Fmss01Client : ISensorClient
     public async Task SetAO1Async(AnalogOutput signal, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetAO1, (int)signal);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     public async Task SetAO2Async(AnalogOutput signal, CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.SetAO2, (int)signal);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 
     // Operating time
     public async Task ResetOperatingTimeAsync(CancellationToken ct = default)
     {
         var request = CommandCatalog.Get(SensorCommand.ResetTime);
-        await _sp.SendCommandAsync(_port, request.Item1, request.Item2, ct);
+        await _sp.SendCommandAsync(_port, request.text, request.hasCrc, ct);
     }
 }
