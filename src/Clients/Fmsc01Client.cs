@@ -189,8 +189,8 @@ public class Fmsc01Client : ISensorClient
         int mean = ExtractInt(p, "Mean:");
         // Mtime and Htime carry a seconds suffix that is stripped before parsing, for example
         // "Htime:30[s]" gives 30.
-        int mtime = ExtractInt(p, "Mtime:", "[s]");   // <-- passa suffix
-        int htime = ExtractInt(p, "Htime:", "[s]");   // <-- passa suffix
+        int mtime = ExtractInt(p, "Mtime:", "[s]");
+        int htime = ExtractInt(p, "Htime:", "[s]");
         int a4 = ExtractInt(p, "Alarm4:");
         int a6 = ExtractInt(p, "Alarm6:");
         int a14 = ExtractInt(p, "Alarm14:");
@@ -368,7 +368,7 @@ public class Fmsc01Client : ISensorClient
     /// <param name="progress">Número de linhas já descarregadas.</param>
     public async Task<DownloadResult> DownloadMemoryLogAsync(string filePath, IProgress<int> progress, CancellationToken ct)
     {
-        // 1. cabeçalho
+        // cabeçalho
         string? meta = (await _sp.SendAsync(_port, SensorCommand.ReadMemoryOrganization, ct))?.Trim();
         // An empty or whitespace reply stops the download before the file is created, so an
         // existing file at the path is left untouched.
@@ -385,10 +385,10 @@ public class Fmsc01Client : ISensorClient
         // the file.
         await sw.WriteLineAsync(meta.Replace(';', ',')); // o cabeçalho leva vírgulas em vez de ponto-e-vírgula
 
-        // 2. pedido de leitura
+        // pedido de leitura
         await _sp.SendCommandAsync(_port, "RMem\r", false, ct);
 
-        // 3. preparar o estado
+        // preparar o estado
         int count = 0;
         // RunContinuationsAsynchronously keeps the code after await tcs.Task from running inline
         // on the serial event thread or the watchdog thread that completes it.
@@ -407,7 +407,7 @@ public class Fmsc01Client : ISensorClient
         // the finally block.
         var watchdogCts = new CancellationTokenSource();
 
-        // 4. watchdog
+        // watchdog
         _ = Task.Run(async () =>
         {
             try
@@ -436,7 +436,7 @@ public class Fmsc01Client : ISensorClient
             catch (TaskCanceledException) { }
         }, watchdogCts.Token);
 
-        // 5. handler do evento
+        // handler do evento
         void Handler(object? s, MessageReceivedEventArgs e)
         {
             // The event is raised for every port on the service, so messages from other ports are
@@ -469,7 +469,7 @@ public class Fmsc01Client : ISensorClient
 
         try
         {
-            // 6. aguardar fim ou cancelamento
+            // aguardar fim ou cancelamento
             using (ct.Register(() =>
             {
                 // The flag is set first so the handler and watchdog stop acting. Then the watchdog
@@ -499,14 +499,14 @@ public class Fmsc01Client : ISensorClient
         }
         finally
         {
-            // 7. limpeza
+            // limpeza
             _sp.MessageReceived -= Handler;
             watchdogCts.Cancel();                // pára watchdog *cedo*
             // The flush runs before the method returns or rethrows, so every line written so far
             // reaches the file, including a partial log after a cancel or timeout.
             await sw.FlushAsync();
 
-            // --- 7.5 FECHAR A PORTA SE NECESSÁRIO -----------------
+            // fechar a porta se necessário
             if (communicationError && _sp.IsOpen(_port))
             {
                 // After a timeout the port is closed; errors from closing are swallowed so they do
@@ -515,7 +515,7 @@ public class Fmsc01Client : ISensorClient
             }
         }
 
-        // 8. estado final
+        // estado final
         if (communicationError)
             return DownloadResult.Error;
 
@@ -564,19 +564,19 @@ public class Fmsc01Client : ISensorClient
      string port, int baud, System.IO.Ports.Parity parity = System.IO.Ports.Parity.None, int dataBits = 8,
      System.IO.Ports.StopBits stopBits = System.IO.Ports.StopBits.One, CancellationToken ct = default)
     {
-        // 1) Abre a porta e guarda
+        // Abre a porta e guarda
         _port = port;
         await _sp.OpenAsync(port, baud, parity, dataBits, stopBits);
 
         try
         {
-            // 2) Envia o comando
+            // Envia o comando
             var raw = await _sp.SendAsync(port, SensorCommand.ReadIdentification, ct);
 
-            // 3) Faz o parse
+            // Faz o parse
             var (model, serial, fw) = SensorParser.ParseIdentification(raw);
 
-            // 4) Validação de modelo
+            // Validação de modelo
             if (!string.Equals(model, ExpectedModel, StringComparison.OrdinalIgnoreCase))
             {
                 // On a mismatch the state is cleared here and the exception is thrown. The outer
@@ -588,7 +588,7 @@ public class Fmsc01Client : ISensorClient
                 throw new SensorParser.SensorMismatchException(ExpectedModel, model);
             }
 
-            // 5) Guarda os campos e marca como aberto
+            // Guarda os campos e marca como aberto
             this.Model = model;
             this.Serial = serial;
             this.Firmware = fw;

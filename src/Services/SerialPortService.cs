@@ -366,11 +366,11 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
             {
                 ct.ThrowIfCancellationRequested();
 
-                // 1. aspetta almeno un byte
+                // aspetta almeno un byte
                 while (port.BytesToRead == 0)
                     await Task.Delay(5, ct);
 
-                // 2. leggi un byte alla volta: zero buffer grossi, zero concatenazioni
+                // leggi un byte alla volta: zero buffer grossi, zero concatenazioni
                 int b = port.ReadByte();
                 if (b == -1)
                     continue;                  // fine dello stream; riprova
@@ -379,7 +379,7 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
                 // Latin1 encoding.
                 char c = (char)b;
 
-                // 3. se è CR o LF chiudi la riga
+                // se è CR o LF chiudi la riga
                 if (c == '\r') continue;      // ignora CR solitario
                 // CR bytes are skipped and LF ends the line, so "OK\r\n" yields "OK", returned with no
                 // terminator.

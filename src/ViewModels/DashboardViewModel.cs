@@ -595,13 +595,13 @@ namespace dradavio.ViewModels
                 // Each table is registered and then explicitly enabled so the template's bands can
                 // bind to it.
                 report.RegisterData(particlesTable, "Particles");
-                // 2) Abilita DataSource
+                // Abilita DataSource
                 report.GetDataSource("Particles").Enabled = true;
 
 
                 // FASTREPORTS register
                 report.RegisterData(table, "Measurements");
-                // 2) Abilita DataSource
+                // Abilita DataSource
                 report.GetDataSource("Measurements").Enabled = true;
 
                 // Parameter names must match the parameters declared in the template.
