@@ -897,11 +897,11 @@ namespace dradavio.ViewModels
             model.Legends.Add(new OxyPlot.Legends.Legend { LegendPosition = OxyPlot.Legends.LegendPosition.RightTop });
 
             // asse X in minuti
-            double it = ChartsMeasureSensorTime; // durata scansione FMSC01S0
-            double e = ChartsTime;                // durata intervallo attesa FMSC01S0
-            double majorStep = it + e;
+            double measure = ChartsMeasureSensorTime; // durata scansione FMSC01S0
+            double interval = ChartsTime;                // durata intervallo attesa FMSC01S0
+            double majorStep = measure + interval;
             // With the defaults 1, 1, 1 this gives a 1-minute axis with a 2-minute major step.
-            double totalMinutes = ChartsTotalMeasurement * it + Math.Max(ChartsTotalMeasurement - 1, 0) * e;
+            double totalMinutes = ChartsTotalMeasurement * measure + Math.Max(ChartsTotalMeasurement - 1, 0) * interval;
             model.Axes.Add(new LinearAxis
             {
                 Position = AxisPosition.Bottom,
@@ -948,10 +948,10 @@ namespace dradavio.ViewModels
             model.Legends.Add(new OxyPlot.Legends.Legend { LegendPosition = OxyPlot.Legends.LegendPosition.RightTop });
 
             // asse X in minuti
-            double it = ChartsMeasureSensorTime; // durata scansione FMSC01S0
-            double e = ChartsTime;                // durata intervallo attesa FMSC01S0
-            double majorStep = it + e;
-            double totalMinutes = ChartsTotalMeasurement * it + Math.Max(ChartsTotalMeasurement - 1, 0) * e;
+            double measure = ChartsMeasureSensorTime; // durata scansione FMSC01S0
+            double interval = ChartsTime;                // durata intervallo attesa FMSC01S0
+            double majorStep = measure + interval;
+            double totalMinutes = ChartsTotalMeasurement * measure + Math.Max(ChartsTotalMeasurement - 1, 0) * interval;
             model.Axes.Add(new LinearAxis
             {
                 Position = AxisPosition.Bottom,
@@ -1079,10 +1079,8 @@ namespace dradavio.ViewModels
             ChartsTotalDuration = ComputeDurationString(); // dashboard
 
             // stessa formula del BuildModels per coerenza
-            double it = ChartsMeasureSensorTime; // durata scansione FMSC01S0
-            double e = ChartsTime;                // durata intervallo attesa FMSC01S0
-            double measure = it;
-            double interval = e;
+            double measure = ChartsMeasureSensorTime; // durata scansione FMSC01S0
+            double interval = ChartsTime;                // durata intervallo attesa FMSC01S0
             // The x of the last sample. Scan 2, gap 5 and 3 measurements give 16, the same value
             // AppendRealDataAsync computes for the third sample (3*2 + 2*5).
             double xLast = ChartsTotalMeasurement * measure + Math.Max(ChartsTotalMeasurement - 1, 0) * interval;
@@ -1334,7 +1332,7 @@ namespace dradavio.ViewModels
                         if (part != null)
                         {
                             // flow per sensore flow (se lo vuoi aggiornare sempre)
-                            Flow = (long)MapFlowToProgress(part.FIndex);
+                            Flow = MapFlowToProgress(part.FIndex);
 
                             // aggiorna il flow status
                             FlowStatus = MapFlowToStatus(part.FIndex);
@@ -1371,12 +1369,12 @@ namespace dradavio.ViewModels
                             var sae21 = part.Sae21um;
 
                             var nas = part.Nas;
-                            var stp = part.Gost;
+                            var gost = part.Gost;
 
                             ContaminationClassIso = $"{iso4}/{iso6}/{iso14}";
                             ContaminationClassSae = $"A{sae4}/B{sae6}/C{sae14}/D{sae21}";
                             ContaminationClassNas = $"{nas}";
-                            ContaminationClassGost = $"{stp}";
+                            ContaminationClassGost = $"{gost}";
 
                             // These four values start as the ISO codes and are replaced for SAE
                             // (all four) or NAS and GOST (lastVal only). The limit checks below
@@ -1415,8 +1413,8 @@ namespace dradavio.ViewModels
                             }
                             else if (SelectedStandard == "GOST 17216")
                             {
-                                lastVal = stp;
-                                (ContaminationModel.Series[0] as LineSeries)!.Points.Add(new DataPoint(xMin, stp));
+                                lastVal = gost;
+                                (ContaminationModel.Series[0] as LineSeries)!.Points.Add(new DataPoint(xMin, gost));
 
                             }
 
