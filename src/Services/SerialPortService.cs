@@ -400,7 +400,7 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
      * ------------------------------------------------------------------*/
     public async Task<(string model,
                        string sn,
-                       string scale)> ConnectAndVerifyAsync(
+                       string firmware)> ConnectAndVerifyAsync(
         string port,
         int baud,
         string expectedModel,
@@ -416,7 +416,7 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
                                        SensorCommand.ReadIdentification,
                                        ct);
 
-            var (model, sn, scale) = SensorParser.ParseIdentification(raw);
+            var (model, sn, firmware) = SensorParser.ParseIdentification(raw);
 
             // Model names are compared ignoring case. On a mismatch the port is closed and a
             // SensorMismatchException carries both names.
@@ -426,7 +426,7 @@ public sealed class SerialPortService : ISerialPortService, IDisposable
                 throw new SensorParser.SensorMismatchException(expectedModel, model);
             }
 
-            return (model, sn, scale);
+            return (model, sn, firmware);
         }
         catch
         {

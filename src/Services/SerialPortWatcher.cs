@@ -80,8 +80,9 @@ public class SerialPortWatcher : IDisposable
 
             // A failing Close is logged, and the loop goes on to the next port.
             try
-            {                _serialService.Close(disconnected);
-}
+            {
+                _serialService.Close(disconnected);
+            }
             catch (Exception ex)
             {
                 Log.Error(ex, "Error during close the connection {Port}", disconnected);
